@@ -113,7 +113,7 @@ namespace MofangShell
                 var path = Path.Combine(Path.GetTempPath(), "mofang_" + Port + ".session");
                 if (!File.Exists(path)) return string.Empty;
                 var text = File.ReadAllText(path, Encoding.UTF8);
-                var match = System.Text.RegularExpressions.Regex.Match(text, "\"token\"\\s*:\\s*\"([^\"]+)\"");
+                var match = Regex.Match(text, "\"token\"\\s*:\\s*\"([^\"]+)\"");
                 return match.Success ? match.Groups[1].Value : string.Empty;
             }
             catch { return string.Empty; }
