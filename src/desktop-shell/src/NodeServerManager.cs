@@ -101,7 +101,7 @@ namespace MofangShell
                 request.Proxy = null;
                 request.KeepAlive = false;
                 request.ContentLength = 0;
-                using (var response = (HttpWebResponse)request.GetResponse()) { }
+                using (request.GetResponse()) { }
             }
             catch { }
         }
